@@ -114,7 +114,7 @@ namespace VelraTro.CAP.SqlServer.Abstractions
         protected virtual string PrepareStoreReceivedMessageSql()
         {
             StringBuilder builder = new StringBuilder();
-            builder.AppendFormat("IF NOT EXISTS(SELECT NULL FROM [{0}].[ReceivedIdempotence] WHERE [BatchNo]=@BatchNo AND [Name]=@Name AND [BodyMD5]=@BodyMD5)", Options.Schema);
+            builder.AppendFormat("IF NOT EXISTS(SELECT NULL FROM [{0}].[Received] WHERE [BatchNo]=@BatchNo AND [Name]=@Name AND [BodyMD5]=@BodyMD5)", Options.Schema);
             builder.AppendLine();
             builder.AppendLine("BEGIN");
             builder.AppendFormat("INSERT INTO [{0}].[Received] ([Id],[Version],[Name],[Group],[Content],[Retries],[Added],[ExpiresAt],[BatchNo],[BodyMD5],[UserId],[Cost],[StatusName])", Options.Schema);

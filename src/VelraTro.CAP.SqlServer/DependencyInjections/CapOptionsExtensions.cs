@@ -1,3 +1,4 @@
+using System;
 using DotNetCore.CAP;
 using VelraTro.CAP.SqlServer;
 using Microsoft.EntityFrameworkCore;
@@ -32,6 +33,33 @@ namespace Microsoft.Extensions.DependencyInjection
         public static CapOptions UseCapEntityFramework<TContext>(this CapOptions options) where TContext : DbContext
         {
             return options.UseCapEntityFramework<TContext>(opt => { });
+        }
+
+        /// <summary>
+        /// Configure SQL Server options.
+        /// </summary>
+        /// <param name="options">CAP global options</param>
+        /// <param name="configure">SQL Server options</param>
+        /// <returns>CAP global options</returns>
+        public static CapOptions UseCapSqlServer(this CapOptions options, Action<SqlServerOptions> configure)
+        {
+            options.UseSqlServer(configure);
+            options.RegisterExtension(new SqlServerCapOptionsExtension());
+            return options;
+        }
+
+        /// <summary>
+        /// Configure Entity Framework options.
+        /// </summary>
+        /// <param name="options">CAP global options</param>
+        /// <param name="configure">Entity Framework options</param>
+        /// <typeparam name="TContext">TDbContext</typeparam>
+        /// <returns>CAP global options</returns>
+        public static CapOptions UseCapEntityFramework<TContext>(this CapOptions options, Action<EFOptions> configure) where TContext : DbContext
+        {
+            options.UseEntityFramework<TContext>(configure);
+            options.RegisterExtension(new SqlServerCapOptionsExtension());
+            return options;
         }
     }
 }

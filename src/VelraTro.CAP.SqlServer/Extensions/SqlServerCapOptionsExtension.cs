@@ -13,6 +13,8 @@ namespace VelraTro.CAP.SqlServer
         /// <inheritdoc/>
         public void AddServices(IServiceCollection services)
         {
+            services.TryAddSingleton<IMessagePacker, JsonMessagePacker>();
+
             services.RemoveAll<DotNetCore.CAP.IStorage>();
             services.AddSingleton<DotNetCore.CAP.IStorage, SqlServerStorage>();
 
