@@ -1,4 +1,4 @@
-// Stand-in for DotNetCore.CAP 2.x (not served by NuGet): CAP's options and its loading step, only what the plug-in calls.
+// Stand-in for DotNetCore.CAP 2.x and DotNetCore.CAP.SqlServer 2.x (not served by NuGet): options and the loading step, only what the plug-in calls.
 using System;
 using System.Collections.Generic;
 using DotNetCore.CAP;

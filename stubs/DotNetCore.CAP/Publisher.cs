@@ -1,4 +1,4 @@
-// Stand-in for DotNetCore.CAP 2.x (not served by NuGet): the publisher and transaction types, only what the plug-in calls.
+// Stand-in for DotNetCore.CAP 2.x and DotNetCore.CAP.SqlServer 2.x (not served by NuGet): publisher, transaction and message types, only what the plug-in calls.
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -51,6 +51,15 @@ namespace VelraTro.CAP.SqlServer.Tests
         private static CapReceivedMessage Received(Guid batchNo) =>
             new CapReceivedMessage { Id = Random.Shared.NextInt64(1, long.MaxValue), Name = "order.created", Group = "orders", Content = Content(batchNo), Added = DateTime.Today, StatusName = StatusName.Scheduled };
 
+        private static async Task<(CapPublishedMessage, CapReceivedMessage)> Stored(ServiceProvider provider)
+        {
+            CapPublishedMessage published = Published(Guid.NewGuid());
+            CapReceivedMessage received = Received(Guid.NewGuid());
+            await Publisher(provider).PublishCallbackAsync(published);
+            provider.GetRequiredService<IStorageConnection>().StoreReceivedMessage(received);
+            return (published, received);
+        }
+
         private static T Row<T>(string table, long id, string columns)
         {
             using var connection = new SqlConnection(ConnectionString);
@@ -96,11 +105,10 @@ namespace VelraTro.CAP.SqlServer.Tests
         public async Task InitializeAsync_CreatesTheTablesAndASecondRunChangesNothing()
         {
             using ServiceProvider provider = await Initialized();
-            CapPublishedMessage published = Published(Guid.NewGuid());
-            await Publisher(provider).PublishCallbackAsync(published);
+            (CapPublishedMessage published, CapReceivedMessage received) = await Stored(provider);
             await provider.GetRequiredService<IStorage>().InitializeAsync(default);
             Assert.Equal(published.Id, Row<long>("Published", published.Id, "[Id]"));
-            Assert.Equal(0, Row<long>("Received", 0, "COUNT(*)"));
+            Assert.Equal(received.Id, Row<long>("Received", received.Id, "[Id]"));
         }
 
         [Fact]
@@ -176,13 +184,8 @@ namespace VelraTro.CAP.SqlServer.Tests
         public async Task IsSucceededAsync_ClaimsAMessageOnce()
         {
             using ServiceProvider provider = await Initialized();
-            IStorageConnection storage = provider.GetRequiredService<IStorageConnection>();
-            CapPublishedMessage published = Published(Guid.NewGuid());
-            CapReceivedMessage received = Received(Guid.NewGuid());
-            await Publisher(provider).PublishCallbackAsync(published);
-            storage.StoreReceivedMessage(received);
-
-            using IStorageTransaction transaction = storage.CreateTransaction();
+            (CapPublishedMessage published, CapReceivedMessage received) = await Stored(provider);
+            using IStorageTransaction transaction = provider.GetRequiredService<IStorageConnection>().CreateTransaction();
             Assert.False(await transaction.IsSucceededAsync(published));
             Assert.False(await transaction.IsSucceededAsync(received));
             Assert.Equal("Running", Row<string>("Published", published.Id, "[StatusName]"));
@@ -195,14 +198,10 @@ namespace VelraTro.CAP.SqlServer.Tests
         public async Task UpdateMessageAsync_PersistsTheMessage()
         {
             using ServiceProvider provider = await Initialized();
-            IStorageConnection storage = provider.GetRequiredService<IStorageConnection>();
-            CapPublishedMessage published = Published(Guid.NewGuid());
-            CapReceivedMessage received = Received(Guid.NewGuid());
-            await Publisher(provider).PublishCallbackAsync(published);
-            storage.StoreReceivedMessage(received);
+            (CapPublishedMessage published, CapReceivedMessage received) = await Stored(provider);
             DateTime expiresAt = DateTime.Today.AddDays(1);
 
-            IStorageTransaction transaction = storage.CreateTransaction();
+            IStorageTransaction transaction = provider.GetRequiredService<IStorageConnection>().CreateTransaction();
             (published.Retries, published.ExpiresAt, published.StatusName) = (3, expiresAt, StatusName.Failed);
             (received.Retries, received.Cost, received.StatusName) = (2, 42, StatusName.Succeeded);
             await transaction.UpdateMessageAsync(published);
