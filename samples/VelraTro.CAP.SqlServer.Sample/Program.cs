@@ -26,7 +26,10 @@ await publisher.PublishCallbackAsync(first);
 await publisher.PublishCallbackAsync(second);
 Console.WriteLine($"Published 'order 1' with Id {first.Id} and 'order 2' with Id {second.Id}.");
 first.StatusName = StatusName.Succeeded;
-await storage.CreateTransaction().UpdateMessageAsync(first);
+using (IStorageTransaction transaction = storage.CreateTransaction())
+{
+    await transaction.UpdateMessageAsync(first);
+}
 await publisher.PublishCallbackAsync(repeat);
 Console.WriteLine($"'order 1' marked Succeeded; its repeat comes back with Id {repeat.Id}.");
 
