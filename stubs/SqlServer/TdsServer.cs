@@ -312,6 +312,8 @@ namespace SqlServerStub
         private static string Translate(string sql)
         {
             sql = Regex.Replace(sql, @",\s*INDEX \[\w+\] NONCLUSTERED \([^)]*\)", string.Empty);
+            // As in SQL Server, a constraint's name must be unique in its schema; SQLite holds that for index names.
+            sql = Regex.Replace(sql, @"^CREATE TABLE \[(\w+)\]\.\[(\w+)\]\((.*),\s*CONSTRAINT \[(\w+)\] UNIQUE (\([^)]*\))\s*\)$", "CREATE TABLE [$1].[$2]($3);CREATE UNIQUE INDEX [$1].[$4] ON [$2]$5", RegexOptions.Singleline);
             sql = Regex.Replace(sql, @"OBJECT_ID\(N'\[(\w+)\]\.\[(\w+)\]',N'U'\)", "(SELECT 1 FROM [$1].sqlite_master WHERE [name]='$2')");
             sql = Regex.Replace(sql, @"SELECT \[(\w+)\]=(\w+)", "SELECT $2 AS [$1]");
             return sql.Replace("(MAX)", string.Empty).Replace("GETDATE()", "CURRENT_TIMESTAMP").Replace("WITH (readpast)", string.Empty).Replace("sys.schemas", "pragma_database_list");

@@ -73,6 +73,7 @@ namespace VelraTro.CAP.SqlServer.Tests
             IServiceProvider scope = provider.CreateScope().ServiceProvider;
             Assert.IsType<SqlServerStorage>(provider.GetRequiredService<IStorage>());
             Assert.Equal(ConnectionString, Assert.IsType<SqlServerStorageConnection>(provider.GetRequiredService<IStorageConnection>()).Options.ConnectionString);
+            Assert.Same(provider.GetRequiredService<IStorageConnection>(), provider.GetRequiredService<DotNetCore.CAP.IStorageConnection>());
             Assert.Same(Assert.IsType<SqlServerPublisher>(scope.GetRequiredService<ICapPublisher>()), scope.GetRequiredService<ICallbackPublisher>());
             Assert.IsType<SqlServerCapTransaction>(scope.GetRequiredService<CapTransactionBase>());
         }
@@ -122,6 +123,11 @@ namespace VelraTro.CAP.SqlServer.Tests
             await publisher.PublishCallbackAsync(first);
             Assert.Equal(id, first.Id);
             Assert.Equal((batchNo, "6e7f85a9d0fe9b5dfb504c6f2991d744", 1500L), Row<(Guid, string, long)>("Published", id, "[BatchNo],[BodyMD5],[Delay]"));
+            CapPublishedMessage renamed = Published(batchNo);
+            renamed.Name = "order.paid";
+            long renamedId = renamed.Id;
+            await publisher.PublishCallbackAsync(renamed);
+            Assert.Equal(renamedId, renamed.Id);
 
             first.StatusName = StatusName.Succeeded;
             await provider.GetRequiredService<IStorageConnection>().CreateTransaction().UpdateMessageAsync(first);
@@ -173,11 +179,19 @@ namespace VelraTro.CAP.SqlServer.Tests
             storage.StoreReceivedMessage(first);
             Assert.Equal(id, first.Id);
             Assert.Equal(("user-7", "orders"), Row<(string, string)>("Received", id, "[UserId],[Group]"));
+            CapReceivedMessage renamed = Received(batchNo);
+            renamed.Name = "order.paid";
+            long renamedId = renamed.Id;
+            storage.StoreReceivedMessage(renamed);
+            Assert.Equal(renamedId, renamed.Id);
 
             first.StatusName = StatusName.Succeeded;
             await storage.CreateTransaction().UpdateMessageAsync(first);
             storage.StoreReceivedMessage(repeat);
             Assert.Equal(0, repeat.Id);
+
+            using ServiceProvider uninitialized = Provider(x => x.UseCapSqlServer(o => (o.ConnectionString, o.Schema) = (ConnectionString, "None")));
+            Assert.Throws<SqlException>(() => uninitialized.GetRequiredService<IStorageConnection>().StoreReceivedMessage(Received(Guid.NewGuid())));
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace VelraTro.CAP.SqlServer
 
             services.RemoveAll<DotNetCore.CAP.IStorageConnection>();
             services.AddSingleton<IStorageConnection, SqlServerStorageConnection>();
+            services.AddSingleton<DotNetCore.CAP.IStorageConnection>(provider => (SqlServerStorageConnection)provider.GetService<IStorageConnection>());
 
             services.RemoveAll<DotNetCore.CAP.ICapPublisher>();
             services.RemoveAll<DotNetCore.CAP.ICallbackPublisher>();

@@ -109,7 +109,7 @@ namespace VelraTro.CAP.SqlServer
             builder.AppendLine(" [BatchNo] [uniqueidentifier] NOT NULL DEFAULT ('00000000-0000-0000-0000-000000000000'),");
             builder.AppendLine(" [BodyMD5] [VARCHAR](32) NOT NULL DEFAULT '',");
             builder.AppendLine(" [StatusName] [nvarchar](32) NOT NULL DEFAULT (''),");
-            builder.AppendLine(" CONSTRAINT [IDX_KEY] UNIQUE ([BatchNo] ASC,[Name] ASC,[BodyMD5] ASC),");
+            builder.AppendLine(" CONSTRAINT [IDX_Published_KEY] UNIQUE ([BatchNo] ASC,[Name] ASC,[BodyMD5] ASC),");
             builder.AppendLine(" INDEX [IDX_Select] NONCLUSTERED ([BatchNo] ASC, [Name] ASC, [BodyMD5] ASC, [Retries] ASC, [StatusName] ASC, [Added] ASC),");
             builder.AppendLine(" INDEX [IDX_ExpiresAt] NONCLUSTERED ([ExpiresAt] ASC)");
             builder.AppendLine(" );");
