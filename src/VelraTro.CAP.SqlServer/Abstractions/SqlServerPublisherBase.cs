@@ -91,13 +91,12 @@ namespace VelraTro.CAP.SqlServer.Abstractions
             }
             else
             {
-                IDbConnection conn;
-                IDbTransaction dbTrans = transaction.DbTransaction is IDbTransaction ? (IDbTransaction)transaction.DbTransaction : null;
+                IDbTransaction dbTrans = transaction.DbTransaction as IDbTransaction;
                 if (dbTrans == null && transaction.DbTransaction is IDbContextTransaction dbContextTrans)
                 {
                     dbTrans = dbContextTrans.GetDbTransaction();
                 }
-                conn = dbTrans?.Connection;
+                IDbConnection conn = dbTrans?.Connection;
 
                 result = await conn.QueryFirstOrDefaultAsync<CapPublishedMessage>(PrepareSql(), param, dbTrans);
             }
