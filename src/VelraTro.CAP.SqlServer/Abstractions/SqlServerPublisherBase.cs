@@ -138,8 +138,7 @@ namespace VelraTro.CAP.SqlServer.Abstractions
 
             builder.AppendFormat("SELECT {0} FROM [{1}].[Published] WITH (readpast) WHERE [BatchNo]=@BatchNo AND [Name]=@Name AND [BodyMD5]=@BodyMD5 AND [Retries]<{2} AND ([StatusName]='{3}' OR [StatusName]='{4}');", SqlServerStorage.PublishedFullField, Options.Schema, CapOptions.FailedRetryCount, nameof(StatusName.Failed), nameof(StatusName.Scheduled));
 
-            string script = builder.ToString();
-            return script.TrimEnd().TrimEnd(new char[] { '\r', '\n' });
+            return builder.ToString().TrimEnd();
         }
         #endregion
     }

@@ -126,8 +126,7 @@ namespace VelraTro.CAP.SqlServer.Abstractions
 
             builder.AppendFormat("SELECT {0} FROM [{1}].[Received] WITH (readpast) WHERE [BatchNo]=@BatchNo AND [Name]=@Name AND [BodyMD5]=@BodyMD5 AND [Retries]<{2} AND ([StatusName]='{3}' OR [StatusName]='{4}');", SqlServerStorage.ReceivedFullField, Options.Schema, CapOptions.FailedRetryCount, nameof(DotNetCore.CAP.Models.StatusName.Failed), nameof(DotNetCore.CAP.Models.StatusName.Scheduled));
 
-            string script = builder.ToString();
-            return script.TrimEnd().TrimEnd(new char[] { '\r', '\n' });
+            return builder.ToString().TrimEnd();
         }
         #endregion
     }

@@ -115,8 +115,7 @@ namespace VelraTro.CAP.SqlServer
             builder.AppendLine(" );");
             builder.AppendLine("END;");
 
-            string script = builder.ToString();
-            return script.Trim();
+            return builder.ToString().Trim();
         }
         #endregion
     }
